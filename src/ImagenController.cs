@@ -1,0 +1,132 @@
+using ProyectoCarga.Models;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Web;
+using System.Web.Mvc;
+
+namespace ProyectoCarga.Controllers
+{
+    public class ImagenController : Controller
+    {
+        private static string cadena = "data source=db.example;Initial Catalog=EasyGestionEmpresarial;User Id=sa;Password=<password>;Connection Timeout=240";
+        private static string variante;
+        private static List<tbl_DocumentosSolicitudArticulos> olista = new List<tbl_DocumentosSolicitudArticulos>();
+        public ActionResult Subir()
+        {
+            return View();
+        }
+        public ActionResult Index()
+        {
+            olista = new List<tbl_DocumentosSolicitudArticulos>();
+            String id = Request.QueryString["id"];
+            variante = id;
+            using (SqlConnection conn = new SqlConnection(cadena))
+            {
+                SqlCommand cmd = new SqlCommand("SELECT TOP(10) * FROM [ppr].[tbl_DocumentosSolicitudArticulos] WITH(NOLOCK) WHERE dsa_idtipodocumento = '-1' AND dsa_idsolicitud=@dsa_idsolicitud ORDER BY dsa_fechainicio DESC", conn);
+                cmd.Parameters.AddWithValue("@dsa_idsolicitud", id ?? "");
+                cmd.CommandType = CommandType.Text;
+                conn.Open();
+                using (var rd = cmd.ExecuteReader())
+                {
+                    while (rd.Read())
+                    {
+                        tbl_DocumentosSolicitudArticulos o = new tbl_DocumentosSolicitudArticulos();
+                        o.dsa_iddocumento = Convert.ToInt32(rd["dsa_iddocumento"]);
+                        o.dsa_idtipoproducto = Convert.ToInt32(rd["dsa_idtipoproducto"]);
+                        o.dsa_idsolicitud = rd["dsa_idsolicitud"].ToString();
+                        o.dsa_codigodocumento = rd["dsa_codigodocumento"].ToString();
+                        o.dsa_fechainicio = Convert.ToDateTime(rd["dsa_fechainicio"]);
+                        o.dsa_fechafin = Convert.ToDateTime(rd["dsa_fechafin"]);
+                        o.dsa_fechaextension = Convert.ToDateTime(rd["dsa_fechaextension"]);
+                        o.dsa_nombrearchivo = rd["dsa_nombrearchivo"].ToString();
+                        o.dsa_tipoarchivo = rd["dsa_tipoarchivo"].ToString();
+                        o.dsa_dataarchivo = rd["dsa_dataarchivo"] as Byte[];
+                        o.dsa_modulo = rd["dsa_modulo"].ToString();
+                        o.dsa_idtipodocumento = Convert.ToInt32(rd["dsa_idtipodocumento"]);
+                        olista.Add(o);
+                    }
+                }
+                cmd.ExecuteNonQuery();
+            }
+            return View(olista);
+        }
+        [HttpPost]
+        public ActionResult SubirArchivo(HttpPostedFileBase Archivo)
+        {
+            if (Archivo == null)
+            {
+                TempData["MensajeAlerta"] = "Cargue un documento por favor en el boton *Seleccionar archivo*";
+                return Redirect(Request.UrlReferrer.ToString());
+            }
+            else
+            {
+
+                string s1 = variante;
+                int s2 = 1;
+                string s3 = "";
+                DateTime s4 = DateTime.Now;
+                DateTime s5 = DateTime.Now;
+                DateTime s6 = DateTime.Now;
+                string s7 = Archivo.FileName.Substring(0, Math.Min(Archivo.FileName.Length, 30));
+                string s8 = "CREACION";
+                int s9 = -1;
+                string s10 = System.IO.Path.GetExtension(Archivo.FileName);
+                System.IO.MemoryStream target = new System.IO.MemoryStream();
+                Archivo.InputStream.CopyTo(target);
+                byte[] s11 = target.ToArray();
+
+                using (SqlConnection conn = new SqlConnection(cadena))
+                {
+                    SqlCommand cmd = new SqlCommand("INSERT INTO [ppr].[tbl_DocumentosSolicitudArticulos] (dsa_idtipoproducto,dsa_idsolicitud,dsa_codigodocumento,dsa_fechainicio,dsa_fechafin,dsa_fechaextension,dsa_nombrearchivo,dsa_tipoarchivo,dsa_dataarchivo,dsa_modulo,dsa_idtipodocumento) values(@dsa_idtipoproducto,@dsa_idsolicitud,@dsa_codigodocumento,@dsa_fechainicio,@dsa_fechafin,@dsa_fechaextension,@dsa_nombrearchivo,@dsa_tipoarchivo,@dsa_dataarchivo,@dsa_modulo,@dsa_idtipodocumento)", conn);
+                    cmd.Parameters.AddWithValue("@dsa_idtipoproducto", s2);
+                    cmd.Parameters.AddWithValue("@dsa_idsolicitud", s1);
+                    cmd.Parameters.AddWithValue("@dsa_codigodocumento", s3);
+                    cmd.Parameters.AddWithValue("@dsa_fechainicio", s4);
+                    cmd.Parameters.AddWithValue("@dsa_fechafin", s5);
+                    cmd.Parameters.AddWithValue("@dsa_fechaextension", s6);
+                    cmd.Parameters.AddWithValue("@dsa_nombrearchivo", s7);
+                    cmd.Parameters.AddWithValue("@dsa_tipoarchivo", s10);
+                    cmd.Parameters.AddWithValue("@dsa_dataarchivo", s11);
+                    cmd.Parameters.AddWithValue("@dsa_modulo", s8);
+                    cmd.Parameters.AddWithValue("@dsa_idtipodocumento", s9);
+                    cmd.CommandType = CommandType.Text;
+                    conn.Open();
+                    cmd.ExecuteNonQuery();
+                }
+
+                string variable = "https://portal.example/ProyectoCarga/Imagen/index?id=" + variante;
+
+                return Redirect(variable);
+            }
+        }
+        [HttpPost]
+        public FileResult DescargarArchivo(int dsa_iddocumento)
+        {
+            tbl_DocumentosSolicitudArticulos Descargar = olista.Where(a => a.dsa_iddocumento == dsa_iddocumento).FirstOrDefault();
+            string s = Descargar.dsa_nombrearchivo + Descargar.dsa_tipoarchivo;
+            return File(Descargar.dsa_dataarchivo, "application/" + Descargar.dsa_tipoarchivo.Replace(".", ""), s);
+        }
+        [HttpPost]
+        public ActionResult EliminarArchivo(int dsa_iddocumento)
+        {
+            tbl_DocumentosSolicitudArticulos buscarArchivo = olista.Where(a => a.dsa_iddocumento == dsa_iddocumento).FirstOrDefault();
+            string a = buscarArchivo.dsa_iddocumento.ToString();
+
+            using (SqlConnection conn = new SqlConnection(cadena))
+            {
+                SqlCommand cmd1 = new SqlCommand("DELETE [EasygestionEmpresarial].[ppr].[tbl_DocumentosSolicitudArticulos] WHERE dsa_iddocumento=@dsa_iddocumento", conn);
+                cmd1.Parameters.AddWithValue("@dsa_iddocumento", a);
+                cmd1.CommandType = CommandType.Text;
+                conn.Open();
+                cmd1.ExecuteNonQuery();
+            }
+
+            string variable = "https://portal.example/ProyectoCarga/Imagen/index?id=" + variante;
+
+            return Redirect(variable);
+        }
+    }
+}
