@@ -13,7 +13,7 @@ namespace ProyectoCarga.Controllers
 {
     public class ConcentracionController : Controller
     {
-        private static string cadena = "data source=basedatos.example;Initial Catalog=EasyGestionEmpresarial;User Id=<usuario>;Password=<contraseña>;Connection Timeout=240";
+        private static string cadena = System.Configuration.ConfigurationManager.ConnectionStrings["EasyGestionEmpresarial"].ConnectionString;
         private static List<tbl_OtraConcentracion> olista = new List<tbl_OtraConcentracion>();
         private static string variante;
 
@@ -71,7 +71,7 @@ namespace ProyectoCarga.Controllers
                 cmd.ExecuteNonQuery();
             }
 
-            string url = "https://portal.example/ProyectoCarga/Concentracion/index?id=" + variante;
+            string url = "~/Concentracion/index?id=" + variante;
             return Redirect(url);
         }
 
@@ -90,7 +90,7 @@ namespace ProyectoCarga.Controllers
                 cmd.ExecuteNonQuery();
             }
 
-            string url = "https://portal.example/ProyectoCarga/Concentracion/index?id=" + variante;
+            string url = "~/Concentracion/index?id=" + variante;
             return Redirect(url);
         }
     }

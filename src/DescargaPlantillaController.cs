@@ -11,7 +11,7 @@ namespace ProyectoCarga.Controllers
 {
     public class DescargaPlantillaController : Controller
     {
-        private static string cadena = "data source=basedatos.example;Initial Catalog=EasyGestionEmpresarial;User Id=<usuario>;Password=<contraseña>;Connection Timeout=240";
+        private static string cadena = System.Configuration.ConfigurationManager.ConnectionStrings["EasyGestionEmpresarial"].ConnectionString;
         private static List<tbl_DocumentosSolicitudArticulos> olista = new List<tbl_DocumentosSolicitudArticulos>();
         private static string variante;
 

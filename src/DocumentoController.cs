@@ -14,7 +14,7 @@ namespace ProyectoCarga.Controllers
 {
     public class DocumentoController : Controller
     {
-        private static string cadena = "data source=basedatos.example;Initial Catalog=EasyGestionEmpresarial;User Id=<usuario>;Password=<contraseña>;Connection Timeout=240";
+        private static string cadena = System.Configuration.ConfigurationManager.ConnectionStrings["EasyGestionEmpresarial"].ConnectionString;
         private static List<tbl_DocumentosSolicitudArticulos> olista = new List<tbl_DocumentosSolicitudArticulos>();
         private static string variante;
 
@@ -114,7 +114,7 @@ namespace ProyectoCarga.Controllers
                 cmd.ExecuteNonQuery();
             }
 
-            string url = "https://portal.example/ProyectoCarga/Documento/index?id=" + variante;
+            string url = "~/Documento/index?id=" + variante;
             return Redirect(url);
         }
 
@@ -143,7 +143,7 @@ namespace ProyectoCarga.Controllers
                 cmd.ExecuteNonQuery();
             }
 
-            string url = "https://portal.example/ProyectoCarga/Documento/index?id=" + variante;
+            string url = "~/Documento/index?id=" + variante;
             return Redirect(url);
         }
     }

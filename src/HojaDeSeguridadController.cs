@@ -14,7 +14,7 @@ namespace ProyectoCarga.Controllers
 {
     public class HojaDeSeguridadController : Controller
     {
-        private static string cadena = "data source=basedatos.example;Initial Catalog=EasyGestionEmpresarial;User Id=<usuario>;Password=<contraseña>;Connection Timeout=240";
+        private static string cadena = System.Configuration.ConfigurationManager.ConnectionStrings["EasyGestionEmpresarial"].ConnectionString;
         private static List<tbl_DocumentosSolicitudArticulos> olista = new List<tbl_DocumentosSolicitudArticulos>();
         private static string variante;
 
@@ -114,7 +114,7 @@ namespace ProyectoCarga.Controllers
                 cmd.ExecuteNonQuery();
             }
 
-            string url = "https://portal.example/ProyectoCarga/HojaDeSeguridad/index?id=" + variante;
+            string url = "~/HojaDeSeguridad/index?id=" + variante;
             return Redirect(url);
         }
 
@@ -144,7 +144,7 @@ namespace ProyectoCarga.Controllers
                 cmd.ExecuteNonQuery();
             }
 
-            string url = "https://portal.example/ProyectoCarga/HojaDeSeguridad/index?id=" + variante;
+            string url = "~/HojaDeSeguridad/index?id=" + variante;
             return Redirect(url);
         }
     }

@@ -11,7 +11,7 @@ namespace ProyectoCarga.Controllers
 {
     public class ImagenController : Controller
     {
-        private static string cadena = "data source=db.example;Initial Catalog=EasyGestionEmpresarial;User Id=sa;Password=<password>;Connection Timeout=240";
+        private static string cadena = System.Configuration.ConfigurationManager.ConnectionStrings["EasyGestionEmpresarial"].ConnectionString;
         private static string variante;
         private static List<tbl_DocumentosSolicitudArticulos> olista = new List<tbl_DocumentosSolicitudArticulos>();
         public ActionResult Subir()
@@ -97,7 +97,7 @@ namespace ProyectoCarga.Controllers
                     cmd.ExecuteNonQuery();
                 }
 
-                string variable = "https://portal.example/ProyectoCarga/Imagen/index?id=" + variante;
+                string variable = "~/Imagen/index?id=" + variante;
 
                 return Redirect(variable);
             }
@@ -124,7 +124,7 @@ namespace ProyectoCarga.Controllers
                 cmd1.ExecuteNonQuery();
             }
 
-            string variable = "https://portal.example/ProyectoCarga/Imagen/index?id=" + variante;
+            string variable = "~/Imagen/index?id=" + variante;
 
             return Redirect(variable);
         }

@@ -11,7 +11,7 @@ namespace ProyectoCarga.Controllers
 {
     public class NotiSanitariaController : Controller
     {
-        static string cadena = "data source=dbserver.example;Initial Catalog=EasyGestionEmpresarial;User Id=<user>;Password=<password>;Connection Timeout=240";
+        static string cadena = System.Configuration.ConfigurationManager.ConnectionStrings["EasyGestionEmpresarial"].ConnectionString;
         static List<tbl_DocumentosSolicitudArticulos> olista = new List<tbl_DocumentosSolicitudArticulos>();
         static string variante;
         public ActionResult Subir()
@@ -100,7 +100,7 @@ namespace ProyectoCarga.Controllers
                     conn.Open();
                     query.ExecuteNonQuery();
                 }
-                string url = "https://proveedores.example/ProyectoCarga/NotiSanitaria/index?id=" + variante;
+                string url = "~/NotiSanitaria/index?id=" + variante;
                 return Redirect(url);
 
             }
@@ -125,7 +125,7 @@ namespace ProyectoCarga.Controllers
                 conn.Open();
                 query.ExecuteNonQuery();
             }
-            string url = "https://proveedores.example/ProyectoCarga/NotiSanitaria/index?id=" + variante;
+            string url = "~/NotiSanitaria/index?id=" + variante;
             return Redirect(url);
         }
     }

@@ -12,7 +12,7 @@ namespace ProyectoCarga.Controllers
     public class RegistroSanitarioController : Controller
     {
         //Cadena de conexión a la BD EasyGestionEmpresarial
-        private static string cadena = "data source=db.example;Initial Catalog=EasyGestionEmpresarial;User Id=sa;Password=YOUR_DB_PASSWORD;Connection Timeout=240";
+        private static string cadena = System.Configuration.ConfigurationManager.ConnectionStrings["EasyGestionEmpresarial"].ConnectionString;
 
         private static string variante;
 
@@ -130,7 +130,7 @@ namespace ProyectoCarga.Controllers
                     oconexion.Open();
                     cmd.ExecuteNonQuery();
                 }
-                string direccion = "https://portalproveedores.example/ProyectoCarga/RegistroSanitario/index?id=" + id;
+                string direccion = "~/RegistroSanitario/index?id=" + id;
                 return Redirect(direccion);
             }
         }
@@ -159,7 +159,7 @@ namespace ProyectoCarga.Controllers
                 cmd.ExecuteNonQuery();
             }
 
-            string Direccionar = "https://portalproveedores.example/ProyectoCarga/RegistroSanitario/index?id=" + (Session["RegistroSanitario_id"] as string);
+            string Direccionar = "~/RegistroSanitario/index?id=" + (Session["RegistroSanitario_id"] as string);
             ActionResult redireccionar = Redirect(Direccionar);
             return redireccionar;
 
