@@ -34,8 +34,10 @@ public class TrabajosTests
             return respuesta;
         }
 
-        public string Formulario(string ruta, params (string, string)[] campos) =>
-            Texto(Enviar(ruta, new FormUrlEncodedContent(campos.Select(c => KeyValuePair.Create(c.Item1, c.Item2)))));
+        public HttpResponseMessage Publicar(string ruta, params (string, string)[] campos) =>
+            Enviar(ruta, new FormUrlEncodedContent(campos.Select(c => KeyValuePair.Create(c.Item1, c.Item2))));
+
+        public string Formulario(string ruta, params (string, string)[] campos) => Texto(Publicar(ruta, campos));
 
         // The upload form; an empty name is a form sent with no file chosen, as a browser sends it.
         public HttpResponseMessage Subir(string controlador, string nombre, byte[] datos, params (string, string)[] campos)
@@ -98,7 +100,7 @@ public class TrabajosTests
         Assert.Equal(TomaFechas(pagina) ? ("RS-1", "2020-02-01", "2021-01-01", "2022-01-01") : ("", hoy, hoy, hoy),
             (documento.Codigo, documento.Inicio, documento.Fin, documento.Extension));
 
-        var descarga = usuario.Enviar($"{pagina}/DescargarArchivo", new FormUrlEncodedContent(new Dictionary<string, string> { ["dsa_iddocumento"] = documento.Id }));
+        var descarga = usuario.Publicar($"{pagina}/DescargarArchivo", ("dsa_iddocumento", documento.Id));
         Assert.Equal(segundo, descarga.Content.ReadAsByteArrayAsync().Result);
         Assert.Equal("application/pdf", descarga.Content.Headers.ContentType.MediaType);
         Assert.Equal("segundo.pdf.pdf", descarga.Content.Headers.ContentDisposition.FileName);
@@ -163,7 +165,7 @@ public class TrabajosTests
         var plantilla = Assert.Single(Filas(html));
         Assert.Equal(nombre + ".xlsx.xlsx", plantilla.Nombre);
         Assert.DoesNotContain("EliminarArchivo", html);
-        var descarga = usuario.Enviar("DescargaPlantilla/DescargarArchivo", new FormUrlEncodedContent(new Dictionary<string, string> { ["dsa_iddocumento"] = plantilla.Id }));
+        var descarga = usuario.Publicar("DescargaPlantilla/DescargarArchivo", ("dsa_iddocumento", plantilla.Id));
         Assert.Equal(datos, descarga.Content.ReadAsByteArrayAsync().Result);
         Assert.Equal("application/xlsx", descarga.Content.Headers.ContentType.MediaType);
         Assert.Contains("name=\"Archivo\"", usuario.Abrir("DescargaPlantilla/Subir"));
