@@ -14,8 +14,8 @@ namespace ProyectoCarga.Controllers
     public class ConcentracionController : Controller
     {
         private static string cadena = System.Configuration.ConfigurationManager.ConnectionStrings["EasyGestionEmpresarial"].ConnectionString;
-        private static List<tbl_OtraConcentracion> olista = new List<tbl_OtraConcentracion>();
-        private static string variante;
+        private List<tbl_OtraConcentracion> olista { get { return Session["Concentracion_lista"] as List<tbl_OtraConcentracion> ?? new List<tbl_OtraConcentracion>(); } set { Session["Concentracion_lista"] = value; } }
+        private string variante { get { return Session["Concentracion_id"] as string; } set { Session["Concentracion_id"] = value; } }
 
         public ActionResult Index()
         {
@@ -57,6 +57,7 @@ namespace ProyectoCarga.Controllers
         public ActionResult SubirConcentracion(string principio_Activo, string concentracion)
         {
             string sa_idsolicitud = variante;
+            if (sa_idsolicitud == null) throw new HttpException(400, "No hay una solicitud abierta");
 
             using (SqlConnection cn = new SqlConnection(cadena))
             {
@@ -79,6 +80,7 @@ namespace ProyectoCarga.Controllers
         public ActionResult EliminarConcentracion(int id_concentracion)
         {
             var EliminarConce = olista.Where(a => a.id_concentracion == id_concentracion).FirstOrDefault();
+            if (EliminarConce == null) throw new HttpException(404, "Concentracion no encontrada");
             String dsa_id = EliminarConce.id_concentracion.ToString();
 
             using (SqlConnection cn = new SqlConnection(cadena))

@@ -12,7 +12,7 @@ namespace ProyectoCarga.Controllers
     public class DescargaPlantillaController : Controller
     {
         private static string cadena = System.Configuration.ConfigurationManager.ConnectionStrings["EasyGestionEmpresarial"].ConnectionString;
-        private static List<tbl_DocumentosSolicitudArticulos> olista = new List<tbl_DocumentosSolicitudArticulos>();
+        private List<tbl_DocumentosSolicitudArticulos> olista { get { return Session["DescargaPlantilla_lista"] as List<tbl_DocumentosSolicitudArticulos> ?? new List<tbl_DocumentosSolicitudArticulos>(); } set { Session["DescargaPlantilla_lista"] = value; } }
         private static string variante;
 
         public ActionResult Subir()
@@ -70,6 +70,7 @@ namespace ProyectoCarga.Controllers
         public FileResult DescargarArchivo(int dsa_iddocumento)
         {
             var Archivo = olista.Where(a => a.dsa_iddocumento == dsa_iddocumento).FirstOrDefault();
+            if (Archivo == null) throw new HttpException(404, "Documento no encontrado");
 
             string nombreArchivo = Archivo.dsa_nombrearchivo + Archivo.dsa_tipoarchivo;
 

@@ -15,8 +15,8 @@ namespace ProyectoCarga.Controllers
     public class DocumentoController : Controller
     {
         private static string cadena = System.Configuration.ConfigurationManager.ConnectionStrings["EasyGestionEmpresarial"].ConnectionString;
-        private static List<tbl_DocumentosSolicitudArticulos> olista = new List<tbl_DocumentosSolicitudArticulos>();
-        private static string variante;
+        private List<tbl_DocumentosSolicitudArticulos> olista { get { return Session["Documento_lista"] as List<tbl_DocumentosSolicitudArticulos> ?? new List<tbl_DocumentosSolicitudArticulos>(); } set { Session["Documento_lista"] = value; } }
+        private string variante { get { return Session["Documento_id"] as string; } set { Session["Documento_id"] = value; } }
 
         public ActionResult Subir()
         {
@@ -80,6 +80,7 @@ namespace ProyectoCarga.Controllers
             }
 
             string dsa_idsolicitud = variante;
+            if (dsa_idsolicitud == null) throw new HttpException(400, "No hay una solicitud abierta");
             int dsa_idtipoproducto = 1;
             string dsa_codigodocumento = "";
             DateTime dsa_fechainicio = DateTime.Now;
@@ -122,6 +123,7 @@ namespace ProyectoCarga.Controllers
         public FileResult DescargarArchivo(int dsa_iddocumento)
         {
             var Archivo = olista.Where(a => a.dsa_iddocumento == dsa_iddocumento).FirstOrDefault();
+            if (Archivo == null) throw new HttpException(404, "Documento no encontrado");
 
             string nombreArchivo = Archivo.dsa_nombrearchivo + Archivo.dsa_tipoarchivo;
 
@@ -132,6 +134,7 @@ namespace ProyectoCarga.Controllers
         public ActionResult EliminarArchivo(int dsa_iddocumento)
         {
             var EliminarArchivo = olista.Where(a => a.dsa_iddocumento == dsa_iddocumento).FirstOrDefault();
+            if (EliminarArchivo == null) throw new HttpException(404, "Documento no encontrado");
             String dsa_id = EliminarArchivo.dsa_iddocumento.ToString();
 
             using (SqlConnection cn = new SqlConnection(cadena))

@@ -12,8 +12,8 @@ namespace ProyectoCarga.Controllers
     public class NotiObController : Controller
     {
         private static string cadena = System.Configuration.ConfigurationManager.ConnectionStrings["EasyGestionEmpresarial"].ConnectionString;
-        private static string variante;
-        private static List<tbl_DocumentosSolicitudArticulos> olista = new List<tbl_DocumentosSolicitudArticulos>();
+        private string variante { get { return Session["NotiOb_id"] as string; } set { Session["NotiOb_id"] = value; } }
+        private List<tbl_DocumentosSolicitudArticulos> olista { get { return Session["NotiOb_lista"] as List<tbl_DocumentosSolicitudArticulos> ?? new List<tbl_DocumentosSolicitudArticulos>(); } set { Session["NotiOb_lista"] = value; } }
         public ActionResult Subir()
         {
             return View();
@@ -65,6 +65,7 @@ namespace ProyectoCarga.Controllers
             {
 
                 string s1 = variante;
+                if (s1 == null) throw new HttpException(400, "No hay una solicitud abierta");
                 int s2 = 1;
                 string s3 = "";
                 DateTime s4 = DateTime.Now;
@@ -106,6 +107,7 @@ namespace ProyectoCarga.Controllers
         public FileResult DescargarArchivo(int dsa_iddocumento)
         {
             tbl_DocumentosSolicitudArticulos Descargar = olista.Where(a => a.dsa_iddocumento == dsa_iddocumento).FirstOrDefault();
+            if (Descargar == null) throw new HttpException(404, "Documento no encontrado");
             string s = Descargar.dsa_nombrearchivo + Descargar.dsa_tipoarchivo;
             return File(Descargar.dsa_dataarchivo, "application/" + Descargar.dsa_tipoarchivo.Replace(".", ""), s);
         }
@@ -113,6 +115,7 @@ namespace ProyectoCarga.Controllers
         public ActionResult EliminarArchivo(int dsa_iddocumento)
         {
             tbl_DocumentosSolicitudArticulos buscarArchivo = olista.Where(a => a.dsa_iddocumento == dsa_iddocumento).FirstOrDefault();
+            if (buscarArchivo == null) throw new HttpException(404, "Documento no encontrado");
             string a = buscarArchivo.dsa_iddocumento.ToString();
 
             using (SqlConnection conn = new SqlConnection(cadena))

@@ -12,8 +12,8 @@ namespace ProyectoCarga.Controllers
     public class NotiPreciosController : Controller
     {
         static string cadena = System.Configuration.ConfigurationManager.ConnectionStrings["EasyGestionEmpresarial"].ConnectionString;
-        static List<tbl_DocumentosSolicitudArticulos> olista = new List<tbl_DocumentosSolicitudArticulos>();
-        static string variante;
+        List<tbl_DocumentosSolicitudArticulos> olista { get { return Session["NotiPrecios_lista"] as List<tbl_DocumentosSolicitudArticulos> ?? new List<tbl_DocumentosSolicitudArticulos>(); } set { Session["NotiPrecios_lista"] = value; } }
+        string variante { get { return Session["NotiPrecios_id"] as string; } set { Session["NotiPrecios_id"] = value; } }
         public ActionResult Subir()
         {
             return View();
@@ -68,6 +68,7 @@ namespace ProyectoCarga.Controllers
             else
             {
                 string variabledocu = variante;
+                if (variabledocu == null) throw new HttpException(400, "No hay una solicitud abierta");
                 int variabletip = 1;
                 string variabledoc = "";
                 var variabletiemp = DateTime.Now;
@@ -109,6 +110,7 @@ namespace ProyectoCarga.Controllers
         public FileResult DescargarArchivo(int dsa_iddocumento)
         {
             var archivo = olista.Where(a => a.dsa_iddocumento == dsa_iddocumento).FirstOrDefault();
+            if (archivo == null) throw new HttpException(404, "Documento no encontrado");
             string s = archivo.dsa_nombrearchivo + archivo.dsa_tipoarchivo;
             return File(archivo.dsa_dataarchivo, "application/" + archivo.dsa_tipoarchivo.Replace(".", ""), s);
         }
@@ -116,6 +118,7 @@ namespace ProyectoCarga.Controllers
         public ActionResult EliminarArchivo(int dsa_iddocumento)
         {
             var archivo = olista.Where(a => a.dsa_iddocumento == dsa_iddocumento).FirstOrDefault();
+            if (archivo == null) throw new HttpException(404, "Documento no encontrado");
             string s = archivo.dsa_iddocumento.ToString();
             using (SqlConnection conn = new SqlConnection(cadena))
             {

@@ -87,6 +87,7 @@ namespace ProyectoCarga.Controllers
             {
                 //Variables a guardar
                 string id = Session["RegistroSanitario_id"] as string;
+                if (id == null) throw new HttpException(400, "No hay una solicitud abierta");
                 ///Esta variable es el id del documento de acuerdo a la lista: 1 REGISTRO SANITARIO, 2 CERTIFICADO ANALISIS, 3 AUTORIZACION IMPORTACION, 4 CERTIFICADO FABRICACION
                 long idtipoproducto = 1;
                 //Codigo de documento despues de registrar.
@@ -139,6 +140,7 @@ namespace ProyectoCarga.Controllers
         public FileResult DescargarArchivo(int dsa_iddocumento)
         {
             tbl_DocumentosSolicitudArticulos objeto = ListaSesion().Where(a => a.dsa_iddocumento == dsa_iddocumento).FirstOrDefault();
+            if (objeto == null) throw new HttpException(404, "Documento no encontrado");
             string fileName = objeto.dsa_nombrearchivo + objeto.dsa_tipoarchivo;
             return File(objeto.dsa_dataarchivo, "application/" + objeto.dsa_tipoarchivo.Replace(".", ""), fileName);
         }
@@ -148,6 +150,7 @@ namespace ProyectoCarga.Controllers
         public ActionResult EliminarArchivo(int dsa_iddocumento)
         {
             tbl_DocumentosSolicitudArticulos objeto = ListaSesion().Where(a => a.dsa_iddocumento == dsa_iddocumento).FirstOrDefault();
+            if (objeto == null) throw new HttpException(404, "Documento no encontrado");
 
             string MdsaID = objeto.dsa_iddocumento.ToString();
             using (SqlConnection oconexion = new SqlConnection(cadena))

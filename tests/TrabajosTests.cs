@@ -1,6 +1,5 @@
 // The jobs of ../shared/JOBS.md, driven as a browser would (HTTP with cookies and the Referer) against the
-// application that scripts/test.sh starts on 127.0.0.1:8080. The tests run one at a time: the controllers keep
-// the request in static fields.
+// application that scripts/test.sh starts on 127.0.0.1:8080. Each Navegador is one user, with its own session.
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
@@ -18,6 +17,8 @@ public class TrabajosTests
     {
         readonly HttpClient http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(Raiz) };
         string pagina = "";
+        // The status that its posts must end with; a test that expects a refusal sets it.
+        public HttpStatusCode Espera = HttpStatusCode.OK;
 
         public string Abrir(string ruta)
         {
@@ -30,7 +31,7 @@ public class TrabajosTests
             var pedido = new HttpRequestMessage(HttpMethod.Post, ruta) { Content = contenido };
             pedido.Headers.Referrer = new Uri(new Uri(Raiz), pagina);
             var respuesta = http.SendAsync(pedido).Result;
-            Assert.True(respuesta.IsSuccessStatusCode, ruta + ": " + respuesta.StatusCode);
+            Assert.True(respuesta.StatusCode == Espera, ruta + ": " + respuesta.StatusCode);
             return respuesta;
         }
 
@@ -77,7 +78,9 @@ public class TrabajosTests
     [InlineData("HojaSeg")]             // every kind of the request; stores -1
     public void PaginaDeDocumentos(string pagina)
     {
-        var usuario = new Navegador();
+        Navegador usuario = new Navegador(), otro = new Navegador { Espera = HttpStatusCode.BadRequest };
+        otro.Abrir($"{pagina}/Subir");
+        otro.Subir(pagina, "sin_solicitud.txt", new byte[] { 3 }, Fechas(pagina, "2020-01-01"));
         string solicitud = NuevaSolicitud(), otraPagina = pagina == "Documento" ? "NotiOb" : "Documento";
         usuario.Abrir($"{pagina}/Index?id={NuevaSolicitud()}");
         usuario.Subir(pagina, "de_otra_solicitud.txt", new byte[] { 1 }, Fechas(pagina, "2020-01-01"));
@@ -85,12 +88,15 @@ public class TrabajosTests
         usuario.Subir(otraPagina, "de_otro_tipo.txt", new byte[] { 2 });
 
         usuario.Abrir($"{pagina}/Index?id={solicitud}");
+        otro.Abrir($"{pagina}/Index?id={NuevaSolicitud()}");
         usuario.Subir(pagina, "un_nombre_de_archivo_muy_largo_de_verdad.txt", Encoding.UTF8.GetBytes("primero"), Fechas(pagina, "2020-01-01"));
         string subir = usuario.Abrir($"{pagina}/Subir");
         Assert.Contains("name=\"Archivo\"", subir);
         Assert.Equal(TomaFechas(pagina), subir.Contains("name=\"txtFechaInicio\""));
         byte[] segundo = Enumerable.Range(0, 20000).Select(i => (byte)(i * 7)).ToArray();
-        var filas = Filas(Texto(usuario.Subir(pagina, "segundo.pdf", segundo, Fechas(pagina, "2020-02-01"))));
+        var subida = usuario.Subir(pagina, "segundo.pdf", segundo, Fechas(pagina, "2020-02-01"));
+        Assert.Equal("?id=" + solicitud, subida.RequestMessage.RequestUri.Query);
+        var filas = Filas(Texto(subida));
 
         var esperados = new List<string> { "segundo.pdf.pdf", "un_nombre_de_archivo_muy_largo.txt" };
         if (pagina == "HojaSeg") esperados.Insert(0, "de_otro_tipo.txt.txt");
@@ -100,6 +106,7 @@ public class TrabajosTests
         Assert.Equal(TomaFechas(pagina) ? ("RS-1", "2020-02-01", "2021-01-01", "2022-01-01") : ("", hoy, hoy, hoy),
             (documento.Codigo, documento.Inicio, documento.Fin, documento.Extension));
 
+        otro.Abrir($"{pagina}/Index?id={NuevaSolicitud()}");
         var descarga = usuario.Publicar($"{pagina}/DescargarArchivo", ("dsa_iddocumento", documento.Id));
         Assert.Equal(segundo, descarga.Content.ReadAsByteArrayAsync().Result);
         Assert.Equal("application/pdf", descarga.Content.Headers.ContentType.MediaType);
@@ -108,6 +115,9 @@ public class TrabajosTests
         string primero = filas.Single(f => f.Nombre.StartsWith("un_")).Id;
         var quedan = Filas(usuario.Formulario($"{pagina}/EliminarArchivo", ("dsa_iddocumento", primero)));
         Assert.Equal(esperados.Where(n => !n.StartsWith("un_")), quedan.Select(f => f.Nombre));
+        usuario.Espera = HttpStatusCode.NotFound;
+        usuario.Publicar($"{pagina}/DescargarArchivo", ("dsa_iddocumento", primero));
+        usuario.Publicar($"{pagina}/EliminarArchivo", ("dsa_iddocumento", primero));
     }
 
     [Theory]
@@ -123,29 +133,22 @@ public class TrabajosTests
     }
 
     [Fact]
-    public void RegistroSanitarioGuardaLaSolicitudDeCadaUsuario()
-    {
-        Navegador ana = new Navegador(), beto = new Navegador();
-        ana.Abrir($"RegistroSanitario/Index?id={NuevaSolicitud()}");
-        beto.Abrir($"RegistroSanitario/Index?id={NuevaSolicitud()}");
-        var deAna = Filas(Texto(ana.Subir("RegistroSanitario", "ana.txt", new byte[] { 1 }, Fechas("RegistroSanitario", "2020-01-01"))));
-        var deBeto = Filas(Texto(beto.Subir("RegistroSanitario", "beto.txt", new byte[] { 2 }, Fechas("RegistroSanitario", "2020-01-01"))));
-        Assert.Equal("ana.txt.txt", Assert.Single(deAna).Nombre);
-        Assert.Equal("beto.txt.txt", Assert.Single(deBeto).Nombre);
-    }
-
-    [Fact]
     public void Concentraciones()
     {
-        var usuario = new Navegador();
+        Navegador usuario = new Navegador(), otro = new Navegador { Espera = HttpStatusCode.BadRequest };
+        otro.Publicar("Concentracion/SubirConcentracion", ("principio_Activo", "Zinc"), ("concentracion", "1 mg"));
         usuario.Abrir($"Concentracion/Index?id={NuevaSolicitud()}");
+        otro.Abrir($"Concentracion/Index?id={NuevaSolicitud()}");
         usuario.Formulario("Concentracion/SubirConcentracion", ("principio_Activo", "Zinc"), ("concentracion", "5 mg"));
         usuario.Formulario("Concentracion/SubirConcentracion", ("principio_Activo", "Acido ascorbico"), ("concentracion", "500 mg"));
         var filas = Concentracion(usuario.Formulario("Concentracion/SubirConcentracion", ("principio_Activo", "Zinc"), ("concentracion", "10 mg")));
         Assert.Equal(new[] { "Acido ascorbico 500 mg", "Zinc 10 mg", "Zinc 5 mg" }, filas.Select(f => f.Item2));
 
+        otro.Abrir($"Concentracion/Index?id={NuevaSolicitud()}");
         var quedan = Concentracion(usuario.Formulario("Concentracion/EliminarConcentracion", ("id_concentracion", filas[1].Item1)));
         Assert.Equal(new[] { "Acido ascorbico 500 mg", "Zinc 5 mg" }, quedan.Select(f => f.Item2));
+        usuario.Espera = HttpStatusCode.NotFound;
+        usuario.Publicar("Concentracion/EliminarConcentracion", ("id_concentracion", filas[1].Item1));
     }
 
     static List<(string, string)> Concentracion(string html) => Regex.Matches(html,
@@ -165,6 +168,7 @@ public class TrabajosTests
         var plantilla = Assert.Single(Filas(html));
         Assert.Equal(nombre + ".xlsx.xlsx", plantilla.Nombre);
         Assert.DoesNotContain("EliminarArchivo", html);
+        new Navegador().Abrir("DescargaPlantilla/Index?id=OTRO");
         var descarga = usuario.Publicar("DescargaPlantilla/DescargarArchivo", ("dsa_iddocumento", plantilla.Id));
         Assert.Equal(datos, descarga.Content.ReadAsByteArrayAsync().Result);
         Assert.Equal("application/xlsx", descarga.Content.Headers.ContentType.MediaType);

@@ -164,7 +164,11 @@ class Tds
             lock (db)
             {
                 using var cmd = new SqliteCommand(Translate(sql), db);
-                foreach (var (name, value) in parameters) cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
+                foreach (var (name, value) in parameters)
+                {
+                    if (value == NotSupplied) throw new SqliteException($"The parameterized query expects the parameter '{name}', which was not supplied.", 8178);
+                    cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
+                }
                 using var rd = cmd.ExecuteReader();
                 do
                 {
@@ -192,11 +196,21 @@ class Tds
         }
     }
 
+    // A parameter whose value SqlCommand left null (not DBNull): it asks for the default, which sp_executesql's
+    // declarations never give, so SQL Server refuses the statement.
+    static readonly object NotSupplied = new object();
+
     // A parameter as SqlCommand sends it through AddWithValue: int, bigint, datetime, nvarchar and varbinary (max too), or NULL.
     static (string, object) ReadParameter(BinaryReader r)
     {
         string name = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
-        r.ReadByte(); // status
+        bool byDefault = (r.ReadByte() & 0x02) != 0; // status: the default value bit
+        object value = ReadValue(r);
+        return (name, byDefault ? NotSupplied : value);
+    }
+
+    static object ReadValue(BinaryReader r)
+    {
         byte type = r.ReadByte();
         switch (type)
         {
@@ -204,9 +218,9 @@ class Tds
             case 0x6F: // DATETIMN
                 r.ReadByte();
                 int length = r.ReadByte();
-                if (length == 0) return (name, null);
-                if (type == 0x6F) return (name, Base.AddDays(r.ReadInt32()).AddMilliseconds(Math.Round(r.ReadUInt32() / 0.3)));
-                return (name, length == 8 ? r.ReadInt64() : (object)r.ReadInt32());
+                if (length == 0) return null;
+                if (type == 0x6F) return Base.AddDays(r.ReadInt32()).AddMilliseconds(Math.Round(r.ReadUInt32() / 0.3));
+                return length == 8 ? r.ReadInt64() : (object)r.ReadInt32();
             case 0xE7: // NVARCHAR
             case 0xA5: // BIGVARBINARY
                 ushort maxLength = r.ReadUInt16();
@@ -218,8 +232,8 @@ class Tds
                     ushort n = r.ReadUInt16();
                     data = n == 0xFFFF ? null : r.ReadBytes(n);
                 }
-                if (data == null || type == 0xA5) return (name, data);
-                return (name, Encoding.Unicode.GetString(data));
+                if (data == null || type == 0xA5) return data;
+                return Encoding.Unicode.GetString(data);
             default:
                 throw new InvalidDataException("TDS type " + type + " is not served");
         }
