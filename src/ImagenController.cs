@@ -64,35 +64,35 @@ namespace ProyectoCarga.Controllers
             else
             {
 
-                string s1 = variante;
-                if (s1 == null) throw new HttpException(400, "No hay una solicitud abierta");
-                int s2 = 1;
-                string s3 = "";
-                DateTime s4 = DateTime.Now;
-                DateTime s5 = DateTime.Now;
-                DateTime s6 = DateTime.Now;
-                string s7 = Archivo.FileName.Substring(0, Math.Min(Archivo.FileName.Length, 30));
-                string s8 = "CREACION";
-                int s9 = -1;
-                string s10 = System.IO.Path.GetExtension(Archivo.FileName);
+                string dsa_idsolicitud = variante;
+                if (dsa_idsolicitud == null) throw new HttpException(400, "No hay una solicitud abierta");
+                int dsa_idtipoproducto = 1;
+                string dsa_codigodocumento = "";
+                DateTime dsa_fechainicio = DateTime.Now;
+                DateTime dsa_fechafin = DateTime.Now;
+                DateTime dsa_fechaextension = DateTime.Now;
+                string dsa_nombrearchivo = Archivo.FileName.Substring(0, Math.Min(Archivo.FileName.Length, 30));
+                string dsa_modulo = "CREACION";
+                int dsa_idtipodocumento = -1;
+                string dsa_tipoarchivo = System.IO.Path.GetExtension(Archivo.FileName);
                 System.IO.MemoryStream target = new System.IO.MemoryStream();
                 Archivo.InputStream.CopyTo(target);
-                byte[] s11 = target.ToArray();
+                byte[] dsa_dataarchivo = target.ToArray();
 
                 using (SqlConnection conn = new SqlConnection(cadena))
                 {
                     SqlCommand cmd = new SqlCommand("INSERT INTO [ppr].[tbl_DocumentosSolicitudArticulos] (dsa_idtipoproducto,dsa_idsolicitud,dsa_codigodocumento,dsa_fechainicio,dsa_fechafin,dsa_fechaextension,dsa_nombrearchivo,dsa_tipoarchivo,dsa_dataarchivo,dsa_modulo,dsa_idtipodocumento) values(@dsa_idtipoproducto,@dsa_idsolicitud,@dsa_codigodocumento,@dsa_fechainicio,@dsa_fechafin,@dsa_fechaextension,@dsa_nombrearchivo,@dsa_tipoarchivo,@dsa_dataarchivo,@dsa_modulo,@dsa_idtipodocumento)", conn);
-                    cmd.Parameters.AddWithValue("@dsa_idtipoproducto", s2);
-                    cmd.Parameters.AddWithValue("@dsa_idsolicitud", s1);
-                    cmd.Parameters.AddWithValue("@dsa_codigodocumento", s3);
-                    cmd.Parameters.AddWithValue("@dsa_fechainicio", s4);
-                    cmd.Parameters.AddWithValue("@dsa_fechafin", s5);
-                    cmd.Parameters.AddWithValue("@dsa_fechaextension", s6);
-                    cmd.Parameters.AddWithValue("@dsa_nombrearchivo", s7);
-                    cmd.Parameters.AddWithValue("@dsa_tipoarchivo", s10);
-                    cmd.Parameters.AddWithValue("@dsa_dataarchivo", s11);
-                    cmd.Parameters.AddWithValue("@dsa_modulo", s8);
-                    cmd.Parameters.AddWithValue("@dsa_idtipodocumento", s9);
+                    cmd.Parameters.AddWithValue("@dsa_idtipoproducto", dsa_idtipoproducto);
+                    cmd.Parameters.AddWithValue("@dsa_idsolicitud", dsa_idsolicitud);
+                    cmd.Parameters.AddWithValue("@dsa_codigodocumento", dsa_codigodocumento);
+                    cmd.Parameters.AddWithValue("@dsa_fechainicio", dsa_fechainicio);
+                    cmd.Parameters.AddWithValue("@dsa_fechafin", dsa_fechafin);
+                    cmd.Parameters.AddWithValue("@dsa_fechaextension", dsa_fechaextension);
+                    cmd.Parameters.AddWithValue("@dsa_nombrearchivo", dsa_nombrearchivo);
+                    cmd.Parameters.AddWithValue("@dsa_tipoarchivo", dsa_tipoarchivo);
+                    cmd.Parameters.AddWithValue("@dsa_dataarchivo", dsa_dataarchivo);
+                    cmd.Parameters.AddWithValue("@dsa_modulo", dsa_modulo);
+                    cmd.Parameters.AddWithValue("@dsa_idtipodocumento", dsa_idtipodocumento);
                     cmd.CommandType = CommandType.Text;
                     conn.Open();
                     cmd.ExecuteNonQuery();
@@ -108,20 +108,20 @@ namespace ProyectoCarga.Controllers
         {
             tbl_DocumentosSolicitudArticulos Descargar = olista.Where(a => a.dsa_iddocumento == dsa_iddocumento).FirstOrDefault();
             if (Descargar == null) throw new HttpException(404, "Documento no encontrado");
-            string s = Descargar.dsa_nombrearchivo + Descargar.dsa_tipoarchivo;
-            return File(Descargar.dsa_dataarchivo, "application/" + Descargar.dsa_tipoarchivo.Replace(".", ""), s);
+            string nombreArchivo = Descargar.dsa_nombrearchivo + Descargar.dsa_tipoarchivo;
+            return File(Descargar.dsa_dataarchivo, "application/" + Descargar.dsa_tipoarchivo.Replace(".", ""), nombreArchivo);
         }
         [HttpPost]
         public ActionResult EliminarArchivo(int dsa_iddocumento)
         {
             tbl_DocumentosSolicitudArticulos buscarArchivo = olista.Where(a => a.dsa_iddocumento == dsa_iddocumento).FirstOrDefault();
             if (buscarArchivo == null) throw new HttpException(404, "Documento no encontrado");
-            string a = buscarArchivo.dsa_iddocumento.ToString();
+            string dsa_id = buscarArchivo.dsa_iddocumento.ToString();
 
             using (SqlConnection conn = new SqlConnection(cadena))
             {
                 SqlCommand cmd1 = new SqlCommand("DELETE [EasygestionEmpresarial].[ppr].[tbl_DocumentosSolicitudArticulos] WHERE dsa_iddocumento=@dsa_iddocumento", conn);
-                cmd1.Parameters.AddWithValue("@dsa_iddocumento", a);
+                cmd1.Parameters.AddWithValue("@dsa_iddocumento", dsa_id);
                 cmd1.CommandType = CommandType.Text;
                 conn.Open();
                 cmd1.ExecuteNonQuery();
