@@ -14,11 +14,6 @@ namespace ProyectoCarga.Controllers
         //Cadena de conexión a la BD EasyGestionEmpresarial
         private static string cadena = System.Configuration.ConfigurationManager.ConnectionStrings["EasyGestionEmpresarial"].ConnectionString;
 
-        private static string variante;
-
-        //Machote
-        private static List<tbl_DocumentosSolicitudArticulos> olista = new List<tbl_DocumentosSolicitudArticulos>();
-
         //Subir
         public ActionResult Subir()
         {
