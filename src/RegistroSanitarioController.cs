@@ -86,7 +86,7 @@ namespace ProyectoCarga.Controllers
                 ///Esta variable es el id del documento de acuerdo a la lista: 1 REGISTRO SANITARIO, 2 CERTIFICADO ANALISIS, 3 AUTORIZACION IMPORTACION, 4 CERTIFICADO FABRICACION
                 long idtipoproducto = 1;
                 //Codigo de documento despues de registrar.
-                string files = txtCodigoDocumento;
+                string filecodigo = txtCodigoDocumento;
                 //FechaInicio
                 DateTime fileinicio = txtFechaInicio;
                 //FechaFin
@@ -112,7 +112,7 @@ namespace ProyectoCarga.Controllers
                         "values(@dsa_idtipoproducto,@dsa_idsolicitud,@dsa_codigodocumento,@dsa_fechainicio,@dsa_fechafin,@dsa_fechaextension,@dsa_nombrearchivo,@dsa_tipoarchivo,@dsa_dataarchivo,@dsa_modulo,@dsa_idtipodocumento)", oconexion);
                     cmd.Parameters.AddWithValue("@dsa_idtipoproducto", idtipoproducto);
                     cmd.Parameters.AddWithValue("@dsa_idsolicitud", id);
-                    cmd.Parameters.AddWithValue("@dsa_codigodocumento", files);
+                    cmd.Parameters.AddWithValue("@dsa_codigodocumento", filecodigo);
                     cmd.Parameters.AddWithValue("@dsa_fechainicio", fileinicio);
                     cmd.Parameters.AddWithValue("@dsa_fechafin", filefin);
                     cmd.Parameters.AddWithValue("@dsa_fechaextension", fileextension);
@@ -158,8 +158,7 @@ namespace ProyectoCarga.Controllers
             }
 
             string Direccionar = "~/RegistroSanitario/index?id=" + (Session["RegistroSanitario_id"] as string);
-            ActionResult redireccionar = Redirect(Direccionar);
-            return redireccionar;
+            return Redirect(Direccionar);
 
 
         }
